@@ -947,7 +947,7 @@ internal static class LanmevelAutoRequeue
     {
         return LanmevelLocalization.Format(
             action == PendingMainMenuAction.TimedOutCountdown
-                ? LanmevelTextKey.SessionTimedOutCountdown
+                ? LanmevelTextKey.TimedOutCountdown
                 : LanmevelTextKey.LobbyClosedCountdown,
             secondsRemaining);
     }

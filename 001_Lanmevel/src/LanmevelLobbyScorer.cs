@@ -643,7 +643,7 @@ internal static class LanmevelLobbyScorer
         return slashIndex > 0 ? timeZone.Substring(0, slashIndex) : timeZone;
     }
 
-    internal static string GetStringAttribute(BEosLobby lobby, string key, string fallback)
+    internal static string GetStringAttribute(BEosLobby lobby, string key, string fallback = null)
     {
         // Only a non-null value of String type is returned; a wrong type or null value gives the
         // fallback.

@@ -127,7 +127,7 @@ namespace Lanmevel
                     pass1Ranked = LanmevelLobbyScorer.RankCandidates(
                         allDiscoveredLobbies.Values, localUserId, sanctionedCodes,
                         recentlyFailedLobbyIds, recentlyLeftLobbyIds, out p1Filtered,
-                        out p1FailureExcluded, useFailureCacheExclusion: true);
+                        out p1FailureExcluded, logResults: true);
 
                     if (localRegionOnly)
                     {
@@ -190,7 +190,7 @@ namespace Lanmevel
                 var newRanked = LanmevelLobbyScorer.RankCandidates(
                     newLobbies, localUserId, sanctionedCodes,
                     recentlyFailedLobbyIds, recentlyLeftLobbyIds, out var newFiltered,
-                    out var newFailure, useFailureCacheExclusion: false);
+                    out var newFailure, logResults: false);
 
                 var merged = new List<LanmevelCandidate>(pass1Ranked.Count + newRanked.Count);
                 merged.AddRange(pass1Ranked);
@@ -209,7 +209,7 @@ namespace Lanmevel
             var ranked = LanmevelLobbyScorer.RankCandidates(
                 allDiscoveredLobbies.Values, localUserId, sanctionedCodes,
                 recentlyFailedLobbyIds, recentlyLeftLobbyIds, out int filteredByConfigCount,
-                out int excludedByFailureCacheCount, useFailureCacheExclusion: true);
+                out int excludedByFailureCacheCount, logResults: true);
 
             return FinalizeSearchResult(ranked, filteredByConfigCount, excludedByFailureCacheCount,
                 allDiscoveredLobbies.Values, localUserId, sanctionedCodes, recentlyLeftLobbyIds,
@@ -373,12 +373,12 @@ namespace Lanmevel
             }
 
             var pref = Plugin.PreferredMode.Value;
-            if (pref == PreferredGameMode.Teams && top.GameMode != GameMode.TeamMode)
+            if (pref == PreferredGameMode.Teams && top.GameMode != GameMode.Teams)
             {
                 return false;
             }
 
-            if (pref == PreferredGameMode.FFA && top.GameMode == GameMode.TeamMode)
+            if (pref == PreferredGameMode.FreeForAll && top.GameMode == GameMode.Teams)
             {
                 return false;
             }
