@@ -6,7 +6,7 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
-using LanmeVel.JavaScript.Engine.Linq;
+using Newtonsoft.Json.Linq;
 
 namespace LanmeVel.YouTube
 {
@@ -174,7 +174,7 @@ namespace LanmeVel.YouTube
                 int endPos = playerCfgStr.IndexOf(");");
                 // Skips the 18-character header; the length is taken from the first ");" after it,
                 // so the header must be followed by that terminator.
-                playerCfgStr = playerCfgStr.Substring(playInfoHeadStr.Length, checked(endPos - 17)).Trim();
+                playerCfgStr = playerCfgStr.Substring(playInfoHeadStr.Length, checked(endPos - playInfoHeadStr.Length)).Trim();
                 JObject infoArray = JObject.Parse(playerCfgStr);
                 JObject argsArray = JObject.Parse(infoArray["args"].ToString());
                 playerArgsStr = argsArray["url_encoded_fmt_stream_map"].ToString();
