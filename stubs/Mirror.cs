@@ -88,6 +88,18 @@ namespace Mirror
         }
 
         /// <summary>
+        /// A manager that goes away takes its client with it.
+        /// </summary>
+        private void OnDestroy()
+        {
+            StopClient();
+            if (singleton == this)
+            {
+                singleton = null;
+            }
+        }
+
+        /// <summary>
         /// The server's order to load its scene.
         /// </summary>
         public virtual void ClientChangeScene(string newSceneName)

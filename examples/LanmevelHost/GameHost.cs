@@ -54,7 +54,11 @@ public sealed class GameHost
     /// </summary>
     public void Boot(HostOptions options)
     {
+        // A plug-in unloaded in the middle of its work finishes it while the game still runs, and
+        // quitting leaves the lobby.
         Chainloader.UnloadAll();
+        BEosLobbyManager.LeaveLobby(null);
+        EngineLoop.RunUntil(() => !EngineLoop.HasPendingWork, SettleLimitSeconds);
         EngineLoop.Reset();
         BepInEx.Logging.Logger.History.Clear();
         _printedLogLines = 0;
@@ -186,15 +190,13 @@ public sealed class GameHost
     }
 
     /// <summary>
-    /// Advances frames until the plug-in waits on the player: a message that asks for a choice is
-    /// up, or nothing is pending any more.
+    /// Advances frames until the plug-in waits on the player, with a message that offers a choice
+    /// (Cancel included), or until nothing is pending any more.
     /// </summary>
     public void Settle()
     {
         EngineLoop.RunFrames(1);
-        EngineLoop.RunUntil(
-            () => !EngineLoop.HasPendingWork || FullScreenMessage.CurrentButtons.Length > 1 || FullScreenMessage.IsDisplayingError,
-            SettleLimitSeconds);
+        EngineLoop.RunUntil(() => !EngineLoop.HasPendingWork || FullScreenMessage.CurrentButtons.Length > 0, SettleLimitSeconds);
     }
 
     public Button? FindMainMenuButton(string name)

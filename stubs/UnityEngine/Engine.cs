@@ -44,11 +44,18 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Destroys every object and drops every pending wait; the clock keeps running forward.
+        /// Virtual seconds between one game session and the next.
+        /// </summary>
+        private const double SessionGapSeconds = 3600;
+
+        /// <summary>
+        /// Destroys every object and drops every pending wait, as closing the game does; the next
+        /// session starts an hour later on the same clock, so nothing timed carries over.
         /// </summary>
         public static void Reset()
         {
             Install();
+            Now += SessionGapSeconds;
             foreach (GameObject go in AllObjects.ToArray())
             {
                 if (go.transform.parent == null)

@@ -24,7 +24,7 @@ public class MainMenuTests
         Assert.Equal(592f, ((RectTransform)column.Find("Exit game")).sizeDelta.x);
         Assert.Equal(340f, ((RectTransform)column.Find("Logo")).sizeDelta.y);
 
-        host.RunStep("click:Lanmevel");
+        TestHost.QuickMatch(host);
 
         Assert.Equal("No available public lobbies found.", FullScreenMessage.CurrentText);
         Assert.Equal(new[] { "Retry", "Browse Lobbies", "Host Game", "Cancel" }, FullScreenMessage.CurrentButtons);

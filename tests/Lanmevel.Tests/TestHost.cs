@@ -2,6 +2,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using Epic.OnlineServices.Lobby;
 using LanmevelHost;
+using UnityEngine;
 using Xunit;
 
 // The stand-in game is one world on one thread; tests take turns in it.
@@ -40,7 +41,8 @@ internal static class TestHost
         lobby.Attributes["LOBBY_NAME"] = "Lobby " + id;
         lobby.Attributes["LOBBY_VISIBILITY"] = 0L;
         lobby.Attributes["PASSWORD_REQUIRED"] = false;
-        lobby.Attributes["JOIN_CODE"] = "CODE" + id.ToUpperInvariant();
+        // The game keeps sanctioned join codes for the whole process, so each lobby gets its own.
+        lobby.Attributes["JOIN_CODE"] = Guid.NewGuid().ToString("N")[..12];
         lobby.Attributes["REGION"] = region;
         lobby.Attributes["TIME_ZONE"] = timeZone;
         lobby.Attributes["PLAYER_COUNT"] = players;
@@ -50,6 +52,35 @@ internal static class TestHost
         lobby.Attributes["GAME_MODE"] = "FreeForAll";
         return lobby;
     }
+
+    /// <summary>
+    /// Runs the quick match on until it has joined, or ends on a message that asks the player.
+    /// </summary>
+    public static void Complete()
+    {
+        EngineLoop.RunUntil(() => !EngineLoop.HasPendingWork || FullScreenMessage.CurrentButtons.Length > 1 || FullScreenMessage.IsDisplayingError, 60);
+    }
+
+    public static void QuickMatch(GameHost host)
+    {
+        host.RunStep("click:Lanmevel");
+        Complete();
+    }
+
+    /// <summary>
+    /// Lobby ids in the order of the last ranking that the plug-in logged.
+    /// </summary>
+    public static List<string> LastRanking()
+    {
+        var log = BepInEx.Logging.Logger.History;
+        int start = log.FindLastIndex(l => l.Contains("eligible public lobbies"));
+        return log.Skip(start + 1).TakeWhile(l => l.Contains("] #") || l.Contains("]   #"))
+            .Select(l => l[(l.LastIndexOf(" id=", StringComparison.Ordinal) + 4)..]).ToList();
+    }
+
+    public static bool Logged(string text) => BepInEx.Logging.Logger.History.Any(l => l.Contains(text));
+
+    public static string? ConnectedLobby() => Mirror.NetworkClient.isConnected ? BEosLobbyManager.CurrentLobby.Id : null;
 
     public static ConfigEntry<T> Setting<T>(string section, string key)
     {
