@@ -92,6 +92,11 @@ public class BNetworkManager : NetworkManager
     /// </summary>
     public void OnServerDisconnect(DisconnectReason reason)
     {
+        if (!NetworkClient.active)
+        {
+            return;
+        }
+
         DisplayDisconnectReasonMessage(reason);
         GameManager.ExitToMainMenu(false, false, null);
     }
