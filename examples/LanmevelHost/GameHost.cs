@@ -344,6 +344,7 @@ public sealed class GameHost
         RectTransform rect = NewRect(name, parent, width, height, typeof(Button), typeof(MainMenuButton));
         rect.pivot = new Vector2(0f, 0.5f);
         RectTransform labelRect = NewRect("Label", rect, width, height, typeof(TextMeshProUGUI), typeof(LocalizeStringEvent));
+        labelRect.pivot = rect.pivot;
         var label = labelRect.GetComponent<TextMeshProUGUI>();
         label.fontSize = fontSize;
         var localize = labelRect.GetComponent<LocalizeStringEvent>();
