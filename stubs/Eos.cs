@@ -18,16 +18,13 @@ namespace Epic.OnlineServices
         InvalidParameters,
         NotFound,
         TimedOut,
-        LimitExceeded,
-        LobbyNotOwner,
-        UnexpectedError
+        LimitExceeded
     }
 
     public enum AttributeType
     {
         Boolean,
         Int64,
-        Double,
         String
     }
 
@@ -35,11 +32,6 @@ namespace Epic.OnlineServices
     {
         Equal,
         NotEqual,
-        GreaterThan,
-        GreaterThanOrEqual,
-        LessThan,
-        LessThanOrEqual,
-        Distance,
         AnyOf,
         NotAnyOf
     }
@@ -47,12 +39,7 @@ namespace Epic.OnlineServices
     public enum ExternalAccountType
     {
         Epic,
-        Steam,
-        Psn,
-        Xbl,
-        Discord,
-        Gog,
-        Nintendo
+        Steam
     }
 
     /// <summary>
@@ -101,8 +88,6 @@ namespace Epic.OnlineServices.Lobby
     public struct LeaveLobbyCallbackInfo
     {
         public Result ResultCode;
-        public object ClientData;
-        public string LobbyId;
     }
 
     public delegate void OnLeaveLobbyCallback(ref LeaveLobbyCallbackInfo data);
@@ -115,12 +100,7 @@ namespace Epic.OnlineServices.Lobby
             ProductUserId user = options.LocalUserId;
             EngineLoop.After(LobbyService.AnswerSeconds, () =>
             {
-                var info = new LeaveLobbyCallbackInfo
-                {
-                    ResultCode = LobbyService.Leave(lobbyId, user),
-                    ClientData = clientData,
-                    LobbyId = lobbyId
-                };
+                var info = new LeaveLobbyCallbackInfo { ResultCode = LobbyService.Leave(lobbyId, user) };
                 completionDelegate(ref info);
             });
         }

@@ -42,7 +42,6 @@ namespace Mirror
         public Transport transport;
         public NetworkAuthenticator authenticator;
         public string onlineScene;
-        public string offlineScene;
 
         public virtual void StartClient()
         {
@@ -58,7 +57,7 @@ namespace Mirror
         }
 
         /// <summary>
-        /// Stops the client and returns to the offline scene.
+        /// Stops the client; the game decides which scene comes next.
         /// </summary>
         public virtual void StopClient()
         {
@@ -77,10 +76,6 @@ namespace Mirror
 
             NetworkClient.active = false;
             NetworkClient.isConnected = false;
-            if (!string.IsNullOrEmpty(offlineScene) && SceneManager.GetActiveScene().name != offlineScene)
-            {
-                SceneManager.LoadScene(offlineScene);
-            }
         }
 
         public virtual void OnStopClient()

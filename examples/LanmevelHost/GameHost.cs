@@ -88,8 +88,8 @@ public sealed class GameHost
         }
 
         SceneManager.RegisterScene(GameManager.MainMenuScene, BuildMainMenu);
-        SceneManager.RegisterScene(BNetworkManager.DrivingRangeScene, BuildDrivingRange);
-        SceneManager.RegisterScene(CourseManager.CourseScene, BuildCourse);
+        SceneManager.RegisterScene(BNetworkManager.DrivingRangeScene, BuildOnlineScene<DrivingRangeManager>);
+        SceneManager.RegisterScene(CourseManager.CourseScene, BuildOnlineScene<CourseManager>);
         BuildNetworkManager();
 
         Chainloader.LoadPlugin(typeof(Lanmevel.Plugin), options.ConfigFile);
@@ -124,7 +124,7 @@ public sealed class GameHost
                         JsonValueKind.True => true,
                         JsonValueKind.False => false,
                         JsonValueKind.Number => attribute.Value.GetInt64(),
-                        _ => (object)attribute.Value.GetString()
+                        _ => attribute.Value.GetString()!
                     };
                 }
             }
@@ -307,7 +307,6 @@ public sealed class GameHost
         UnityEngine.Object.DontDestroyOnLoad(go);
         BNetworkManager manager = go.AddComponent<BNetworkManager>();
         manager.eosTransport = go.AddComponent<EosTransport>();
-        manager.localTransport = manager.eosTransport;
         manager.transport = manager.eosTransport;
         manager.authenticator = go.AddComponent<BClientAuthenticator>();
         go.SetActive(true);
@@ -385,21 +384,12 @@ public sealed class GameHost
         LayoutRebuilder.ForceRebuildLayoutImmediate(column);
     }
 
-    private static void BuildDrivingRange()
+    /// <summary>
+    /// An online scene: its manager, and the pause menu, closed.
+    /// </summary>
+    private static void BuildOnlineScene<TManager>() where TManager : MonoBehaviour
     {
-        var range = new GameObject("Driving Range");
-        range.SetActive(false);
-        range.AddComponent<DrivingRangeManager>();
-        range.SetActive(true);
-        BuildPauseMenu();
-    }
-
-    private static void BuildCourse()
-    {
-        var course = new GameObject("Course");
-        course.SetActive(false);
-        course.AddComponent<CourseManager>();
-        course.SetActive(true);
+        _ = new GameObject(typeof(TManager).Name, typeof(TManager));
         BuildPauseMenu();
     }
 

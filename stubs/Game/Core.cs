@@ -33,9 +33,7 @@ public enum GameMode
 
 public enum LobbyMode : byte
 {
-    Public = 0,
-    FriendsOnly = 1,
-    Private = 2
+    Public = 0
 }
 
 public enum InputMode
@@ -44,28 +42,19 @@ public enum InputMode
     BlockGame
 }
 
+/// <summary>
+/// The stand-in has no player input to block; it plays with mouse and keyboard.
+/// </summary>
 public static class InputManager
 {
-    private static int _blockGameCount;
-
-    public static bool UsingGamepad { get; set; }
-
-    public static bool IsBlockingGame => _blockGameCount > 0;
+    public static bool UsingGamepad => false;
 
     public static void EnableMode(InputMode mode)
     {
-        if (mode == InputMode.BlockGame)
-        {
-            _blockGameCount++;
-        }
     }
 
     public static void DisableMode(InputMode mode)
     {
-        if (mode == InputMode.BlockGame && _blockGameCount > 0)
-        {
-            _blockGameCount--;
-        }
     }
 }
 

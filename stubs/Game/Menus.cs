@@ -25,14 +25,6 @@ public class MainMenu : SingletonBehaviour<MainMenu>
         lobbyInitializationMenu = lobbyInitialization;
     }
 
-    /// <summary>
-    /// A sanction notice waiting to be shown on this menu.
-    /// </summary>
-    public void QueueSanction(string notice)
-    {
-        sanctionsQueue.Enqueue(notice);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {

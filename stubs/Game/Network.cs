@@ -15,13 +15,11 @@ using UnityEngine;
 
 public enum TransportType
 {
-    PlayerTransport_EOS,
-    PlayerTransport_Local
+    PlayerTransport_EOS
 }
 
 public enum DisconnectReason
 {
-    None,
     Stopped,
     Kicked,
     LobbyClosed,
@@ -34,7 +32,6 @@ public class BNetworkManager : NetworkManager
     public const string DrivingRangeScene = "DrivingRange";
 
     public Transport eosTransport;
-    public Transport localTransport;
 
     public static new BNetworkManager singleton => NetworkManager.singleton as BNetworkManager;
 
@@ -55,9 +52,12 @@ public class BNetworkManager : NetworkManager
         onlineScene = DrivingRangeScene;
     }
 
+    /// <summary>
+    /// The stand-in plays online over EOS only.
+    /// </summary>
     private void SetTransport(TransportType type)
     {
-        transport = type == TransportType.PlayerTransport_EOS ? eosTransport : localTransport;
+        transport = eosTransport;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

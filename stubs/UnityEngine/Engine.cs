@@ -27,8 +27,6 @@ namespace UnityEngine
 
         public static double Now { get; private set; }
 
-        public static int FrameCount { get; private set; }
-
         /// <summary>
         /// True while a wait, a next-frame call or a continuation is still to run.
         /// </summary>
@@ -76,7 +74,6 @@ namespace UnityEngine
         {
             Install();
             Now += FrameSeconds;
-            FrameCount++;
 
             foreach (MonoBehaviour mb in Behaviours.ToArray())
             {
@@ -283,11 +280,6 @@ namespace UnityEngine
 
         public static double realtimeSinceStartupAsDouble => EngineLoop.Now;
 
-        public static float realtimeSinceStartup => (float)EngineLoop.Now;
-
-        public static float deltaTime => (float)EngineLoop.FrameSeconds;
-
-        public static int frameCount => EngineLoop.FrameCount;
     }
 
     public static class Application
@@ -303,11 +295,6 @@ namespace UnityEngine
         public static void Log(object message)
         {
             BepInEx.Logging.Logger.Write("Info", "Unity Log", message?.ToString());
-        }
-
-        public static void LogWarning(object message)
-        {
-            BepInEx.Logging.Logger.Write("Warning", "Unity Log", message?.ToString());
         }
 
         public static void LogException(Exception exception)

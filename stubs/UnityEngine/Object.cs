@@ -130,11 +130,6 @@ namespace UnityEngine
             return (T)Instantiate((Object)original, parent, worldPositionStays);
         }
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return (T)Instantiate((Object)original, null, false);
-        }
-
         /// <summary>
         /// Copies the GameObject with its children and components. References inside the copy that
         /// pointed at parts of the original point at the copied parts; Awake runs only once the
@@ -216,8 +211,6 @@ namespace UnityEngine
 
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
-        public SceneManagement.Scene scene => new SceneManagement.Scene(transform.root.gameObject.sceneHandle);
-
         public void SetActive(bool value)
         {
             if (_activeSelf == value)
@@ -283,21 +276,11 @@ namespace UnityEngine
             return all.Length > 0 ? all[0] : default;
         }
 
-        public T GetComponentInChildren<T>()
-        {
-            return GetComponentInChildren<T>(false);
-        }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var result = new List<T>();
             CollectInChildren(this, includeInactive, result);
             return result.ToArray();
-        }
-
-        public T[] GetComponentsInChildren<T>()
-        {
-            return GetComponentsInChildren<T>(false);
         }
 
         public T GetComponentInParent<T>(bool includeInactive)
@@ -438,15 +421,9 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
 
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
-
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
-        public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
-
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-
-        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>(false);
 
         internal Component ShallowCopy()
         {

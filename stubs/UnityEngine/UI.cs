@@ -157,8 +157,7 @@ namespace TMPro
     public enum TextOverflowModes
     {
         Overflow,
-        Ellipsis,
-        Truncate
+        Ellipsis
     }
 
     public class TMP_Text : MonoBehaviour

@@ -24,16 +24,22 @@ public class AutoRequeueTests
         return host;
     }
 
+    private static GameHost AtCourseEnd(string config = "")
+    {
+        var host = JoinedThroughLanmevel(config);
+        host.RunStep("course-start");
+        host.RunStep("course-end");
+        return host;
+    }
+
     private static bool SearchingOnMainMenu() =>
         EngineLoop.RunUntil(() => SingletonBehaviour<MainMenu>.HasInstance && FullScreenMessage.CurrentText == Searching, 20);
 
     [Fact]
     public void CourseEndCountsDownInTheDrivingRangeThenSearchesAgain()
     {
-        var host = JoinedThroughLanmevel();
-        host.RunStep("course-start");
+        var host = AtCourseEnd();
 
-        host.RunStep("course-end");
         Assert.Equal("Match ended. Finding a new lobby in 5s...", FullScreenMessage.CurrentText);
         Assert.Equal(new[] { "Find Now", "Stay in Lobby" }, FullScreenMessage.CurrentButtons);
         host.RunStep("wait:2.5");
@@ -60,10 +66,7 @@ public class AutoRequeueTests
     [Fact]
     public void NoDelayGoesStraightToTheMainMenuAndSearches()
     {
-        var host = JoinedThroughLanmevel("[Auto Requeue]\nAutoRequeueDelaySeconds = 0\n");
-        host.RunStep("course-start");
-
-        host.RunStep("course-end");
+        AtCourseEnd("[Auto Requeue]\nAutoRequeueDelaySeconds = 0\n");
 
         Assert.DoesNotContain("Stay in Lobby", FullScreenMessage.CurrentButtons);
         Assert.True(SearchingOnMainMenu());
@@ -72,9 +75,7 @@ public class AutoRequeueTests
     [Fact]
     public void StayInLobbyStopsTheCountdown()
     {
-        var host = JoinedThroughLanmevel();
-        host.RunStep("course-start");
-        host.RunStep("course-end");
+        var host = AtCourseEnd();
 
         host.RunStep("press:Stay in Lobby");
         EngineLoop.RunSeconds(10);
@@ -100,9 +101,7 @@ public class AutoRequeueTests
     [Fact]
     public void FindNowSearchesAtOnce()
     {
-        var host = JoinedThroughLanmevel();
-        host.RunStep("course-start");
-        host.RunStep("course-end");
+        var host = AtCourseEnd();
 
         host.RunStep("press:Find Now");
 
@@ -150,10 +149,7 @@ public class AutoRequeueTests
     [Fact]
     public void CourseEndWithAutoRequeueOffShowsNoCountdown()
     {
-        var host = JoinedThroughLanmevel("[Auto Requeue]\nAutoRequeueAfterMatch = false\n");
-        host.RunStep("course-start");
-
-        host.RunStep("course-end");
+        AtCourseEnd("[Auto Requeue]\nAutoRequeueAfterMatch = false\n");
         EngineLoop.RunSeconds(10);
 
         Assert.False(FullScreenMessage.IsDisplayingAnyMessage);
