@@ -217,7 +217,7 @@ namespace PlayEveryWare.EpicOnlineServices
             /// <summary>
             /// The logged-in local user.
             /// </summary>
-            public ProductUserId LocalUserId { get; set; } = ProductUserId.FromString("local-player");
+            public ProductUserId LocalUserId { get; } = ProductUserId.FromString("local-player");
 
             public ProductUserId GetProductUserId() => LocalUserId;
 

@@ -4,7 +4,6 @@ using System.Text.Json;
 using BepInEx.Bootstrap;
 using Epic.OnlineServices.Lobby;
 using Mirror;
-using PlayEveryWare.EpicOnlineServices;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Localization;
@@ -71,7 +70,6 @@ public sealed class GameHost
         BNetworkManager.CurrentlyPlayingOffline = false;
         BNetworkManager.EosLobbyToConnectToFromMainMenu = null;
         NetworkServer.active = false;
-        EOSManager.Instance.LocalUserId = Epic.OnlineServices.ProductUserId.FromString("local-player");
         if (options.SteamLocation != null)
         {
             Steamworks.SteamClient.Init(options.SteamLocation);
@@ -101,7 +99,7 @@ public sealed class GameHost
     /// Reads lobbies from JSON: id, owner, maxMembers, attributes (strings, whole numbers, true
     /// or false), hostReachable and hostSanctioned.
     /// </summary>
-    public static List<ServiceLobby> ReadLobbies(string json)
+    private static List<ServiceLobby> ReadLobbies(string json)
     {
         var lobbies = new List<ServiceLobby>();
         using JsonDocument doc = JsonDocument.Parse(json);
@@ -193,13 +191,13 @@ public sealed class GameHost
     /// Advances frames until the plug-in waits on the player, with a message that offers a choice
     /// (Cancel included), or until nothing is pending any more.
     /// </summary>
-    public void Settle()
+    private void Settle()
     {
         EngineLoop.RunFrames(1);
         EngineLoop.RunUntil(() => !EngineLoop.HasPendingWork || FullScreenMessage.CurrentButtons.Length > 0, SettleLimitSeconds);
     }
 
-    public Button? FindMainMenuButton(string name)
+    private Button? FindMainMenuButton(string name)
     {
         Transform? column = MainMenuColumn();
         return column?.Find(name)?.GetComponent<Button>();
