@@ -138,16 +138,17 @@ public class QuickMatchTests
     }
 
     [Theory]
-    [InlineData("Searching for a lobby...")]
-    [InlineData("Joining \"Lobby target\"...")]
-    public void CancelLeavesNoLobbyJoined(string cancelWhileShowing)
+    [InlineData("Searching for a lobby...", "press:Cancel")]
+    [InlineData("Joining \"Lobby target\"...", "press:Cancel")]
+    [InlineData("Joining \"Lobby target\"...", "exit")]
+    public void CancelLeavesNoLobbyJoined(string cancelWhileShowing, string cancelStep)
     {
         var target = Lobby("target");
         var host = Boot(lobbies: new[] { target });
 
         host.RunStep("click:Lanmevel");
         Assert.True(EngineLoop.RunUntil(() => FullScreenMessage.CurrentText?.StartsWith(cancelWhileShowing, StringComparison.Ordinal) == true, 10));
-        host.RunStep("press:Cancel");
+        host.RunStep(cancelStep);
         EngineLoop.RunSeconds(20);
 
         Assert.Null(ConnectedLobby());
