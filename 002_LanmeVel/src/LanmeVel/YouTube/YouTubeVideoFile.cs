@@ -9,8 +9,6 @@ namespace LanmeVel.YouTube
 
         byte m_itag;
 
-        YouTubeVideoType m_videoFormat;
-
         /// <summary>
         /// 由视频流地址和itag创建。
         /// </summary>
@@ -20,7 +18,6 @@ namespace LanmeVel.YouTube
         {
             m_url = url;
             m_itag = itag;
-            m_videoFormat = GetVideoFormat(itag);
         }
 
         /// <summary>
@@ -44,7 +41,7 @@ namespace LanmeVel.YouTube
         /// </summary>
         public YouTubeVideoType VideoFormat
         {
-            get { return m_videoFormat; }
+            get { return GetVideoFormat(m_itag); }
         }
 
         /// <summary>
