@@ -13,11 +13,7 @@ namespace UnityEngine
         public Vector3 localPosition;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent
-        {
-            get { return _parent; }
-            set { SetParent(value); }
-        }
+        public Transform parent => _parent;
 
         public Transform root => _parent == null ? this : _parent.root;
 
@@ -26,11 +22,6 @@ namespace UnityEngine
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
         public Vector3 position => _parent == null ? localPosition : _parent.TransformPoint(localPosition);
-
-        public void SetParent(Transform newParent)
-        {
-            SetParent(newParent, true);
-        }
 
         /// <summary>
         /// Moves this transform to the end of the new parent's children. Becoming active in the
