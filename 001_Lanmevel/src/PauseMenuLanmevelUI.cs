@@ -250,9 +250,10 @@ namespace Lanmevel
             if (_buttonLabel != null)
             {
                 _buttonLabel.text = LanmevelLocalization.Get(LanmevelTextKey.FindNewMatch);
-                // After the first call fontSizeMax holds the intended size. Reading it instead of
-                // fontSize keeps an auto-shrunk size from becoming the new maximum.
-                float maxSize = _buttonLabel.fontSizeMax > 0f ? _buttonLabel.fontSizeMax : _buttonLabel.fontSize;
+                // After the first call auto-sizing is on and fontSizeMax holds the intended size.
+                // Reading it instead of fontSize keeps an auto-shrunk size from becoming the new
+                // maximum; before that, the cloned label's fontSizeMax is only a default.
+                float maxSize = _buttonLabel.enableAutoSizing && _buttonLabel.fontSizeMax > 0f ? _buttonLabel.fontSizeMax : _buttonLabel.fontSize;
                 ConfigureSingleLineAutoSize(_buttonLabel, maxSize);
             }
 

@@ -103,12 +103,15 @@ public class QuickMatchTests
         Assert.DoesNotContain("local-player", best.Members);
     }
 
-    [Fact]
-    public void FailedLobbyIsHeldBackOnTheNextSearch()
+    [Theory]
+    // Pass 1 holds the failed lobby, or pass 2 brings it in beside a weak regional one.
+    [InlineData("eu")]
+    [InlineData("na")]
+    public void FailedLobbyIsHeldBackOnTheNextSearch(string bestRegion)
     {
-        var best = Lobby("best", players: 6);
+        var best = Lobby("best", players: 6, region: bestRegion);
         best.HostReachable = false;
-        var next = Lobby("next", players: 2);
+        var next = Lobby("next", players: 1);
         var host = Boot("[Matchmaking]\nMaxFallbackAttempts = 1\n", new[] { best, next });
 
         QuickMatch(host);

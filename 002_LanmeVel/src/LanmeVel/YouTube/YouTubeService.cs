@@ -131,9 +131,18 @@ namespace LanmeVel.YouTube
         {
             HttpWebRequest request = WebRequest.Create(m_videoUrl) as HttpWebRequest;
             HttpWebResponse response = request.GetResponse() as HttpWebResponse;
-            // Always decoded as UTF-8, whatever charset the response declares.
-            videoPageHtmlSource = new System.IO.StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8).ReadToEnd();
-            response.Close();
+            try
+            {
+                // Always decoded as UTF-8, whatever charset the response declares.
+                using (var reader = new System.IO.StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8))
+                {
+                    videoPageHtmlSource = reader.ReadToEnd();
+                }
+            }
+            finally
+            {
+                response.Close();
+            }
         }
 
         void GetVideoTitle()
