@@ -68,7 +68,7 @@ namespace LanmeVel.YouTube
         /// 源：YouTube视频地址。
         /// </summary>
         public string VideoUrl
-       {
+        {
             get { return m_videoUrl; }
             set { m_videoUrl = value; }
         }
@@ -102,9 +102,7 @@ namespace LanmeVel.YouTube
             get
             {
                 // Only Flash entries qualify; with none, an empty array is returned.
-                var audios = m_availableVideoFormat.FindAll(a => (a.VideoFormat == YouTubeVideoType.Flash));
-                var avs = audios.ToArray();
-                return avs;
+                return m_availableVideoFormat.FindAll(a => a.VideoFormat == YouTubeVideoType.Flash).ToArray();
             }
         }
 
@@ -151,8 +149,8 @@ namespace LanmeVel.YouTube
             {
                 // The greedy group runs to the last "\"> on the same line, since . stops at line
                 // breaks.
-                const string regVideoTagexStr = "\\<meta name=\"title\" content=\"(?<title>.*)\"\\>";
-                Regex regVideoTag = new Regex(regVideoTagexStr, RegexOptions.IgnoreCase | RegexOptions.Compiled);
+                const string regVideoTagStr = "\\<meta name=\"title\" content=\"(?<title>.*)\"\\>";
+                Regex regVideoTag = new Regex(regVideoTagStr, RegexOptions.IgnoreCase | RegexOptions.Compiled);
                 Match regVideoTagMatcher = regVideoTag.Match(videoPageHtmlSource);
                 if (regVideoTagMatcher.Success)
                 {
@@ -183,17 +181,16 @@ namespace LanmeVel.YouTube
                 int endPos = playerCfgStr.IndexOf(");");
                 // Skips the 18-character header; the length is taken from the first ");" after it,
                 // so the header must be followed by that terminator.
-                playerCfgStr = playerCfgStr.Substring(playInfoHeadStr.Length, checked(endPos - playInfoHeadStr.Length)).Trim();
-                JObject infoArray = JObject.Parse(playerCfgStr);
-                JObject argsArray = JObject.Parse(infoArray["args"].ToString());
-                playerArgsStr = argsArray["url_encoded_fmt_stream_map"].ToString();
+                playerCfgStr = playerCfgStr.Substring(playInfoHeadStr.Length, endPos - playInfoHeadStr.Length).Trim();
+                JObject playerCfg = JObject.Parse(playerCfgStr);
+                JObject playerArgs = JObject.Parse(playerCfg["args"].ToString());
+                playerArgsStr = playerArgs["url_encoded_fmt_stream_map"].ToString();
 
                 string startStr = "url=";
                 string endStr = "&quality";
                 if (playerArgsStr != "")
                 {
-                    List<String> vss = new List<string>(Regex.Split(playerArgsStr, startStr));
-                    foreach (var vs in vss)
+                    foreach (var vs in Regex.Split(playerArgsStr, startStr))
                     {
                         if (!string.IsNullOrEmpty(vs.Trim()))
                         {

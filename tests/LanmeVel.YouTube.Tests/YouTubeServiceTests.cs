@@ -10,7 +10,7 @@ using Xunit;
 namespace LanmeVel.YouTube.Tests
 {
     /// <summary>
-    /// J10: reading a watch page that the test serves on loopback.
+    /// Reading a watch page that the test serves on loopback.
     /// </summary>
     public class YouTubeServiceTests
     {
