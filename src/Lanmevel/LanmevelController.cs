@@ -346,10 +346,10 @@ internal static class LanmevelController
                     Plugin.LogDebug($"Candidate {candidate.Lobby.Id} host is sanctioned; recording code and falling back.");
                     // The join code is added to the browser's sanctioned list only if it passes
                     // the searcher's query validation.
-                    string? invalidCode = LanmevelLobbyScorer.GetStringAttribute(BEosLobbyManager.CurrentLobby, "JOIN_CODE");
-                    if (LanmevelLobbySearcher.IsValidJoinCodeForQuery(invalidCode))
+                    string? sanctionedCode = LanmevelLobbyScorer.GetStringAttribute(BEosLobbyManager.CurrentLobby, "JOIN_CODE");
+                    if (LanmevelLobbySearcher.IsValidJoinCodeForQuery(sanctionedCode))
                     {
-                        LobbyBrowser.AddSanctionedLobbyCode(invalidCode!);
+                        LobbyBrowser.AddSanctionedLobbyCode(sanctionedCode!);
                     }
 
                     RecordFailedLobby(candidate.Lobby.Id);
@@ -667,12 +667,12 @@ internal static class LanmevelController
             // When the game's lobby marks the local user as owner while this process is not
             // running a Mirror server, the game's own LeaveLobby is skipped and EOS is called
             // directly. The log below names the reason: avoiding a LobbyNotOwner lock.
-            bool shouldHitApi = !NetworkServer.active &&
+            bool leaveDirectly = !NetworkServer.active &&
                                 localUserId != null &&
                                 localUserId.IsValid() &&
                                 BEosLobbyManager.CurrentLobby.IsOwner(localUserId);
 
-            if (!shouldHitApi)
+            if (!leaveDirectly)
             {
                 var leaveTcs = new UniTaskCompletionSource<Result>();
                 BEosLobbyManager.LeaveLobby(result => leaveTcs.TrySetResult(result));
@@ -1154,12 +1154,12 @@ internal static class LanmevelController
             return;
         }
 
-        double nowDoubleSeconds = Time.realtimeSinceStartupAsDouble;
+        double now = Time.realtimeSinceStartupAsDouble;
         List<string>? staleKeys = null;
 
         foreach (KeyValuePair<string, double> kvp in cache)
         {
-            if (nowDoubleSeconds >= kvp.Value)
+            if (now >= kvp.Value)
             {
                 staleKeys ??= [];
                 staleKeys.Add(kvp.Key);

@@ -235,8 +235,8 @@ namespace Lanmevel
                 Plugin.LogDebug($"All {excludedByFailureCacheCount} eligible lobby(s) were excluded by the 30s failure cache; re-ranking in memory without failure exclusions.");
                 var fallbackRanked = LanmevelLobbyScorer.RankCandidates(
                     allDiscoveredLobbies, localUserId, sanctionedCodes,
-                    null, recentlyLeftLobbyIds, out int fb1, out int fb2, true);
-                return new LanmevelSearchResult(fallbackRanked, fb1, excludedByFailureCacheCount, true);
+                    null, recentlyLeftLobbyIds, out int fallbackFiltered, out _, true);
+                return new LanmevelSearchResult(fallbackRanked, fallbackFiltered, excludedByFailureCacheCount, true);
             }
 
             return new LanmevelSearchResult(ranked, filteredOutByConfigCount, excludedByFailureCacheCount);
@@ -262,11 +262,11 @@ namespace Lanmevel
             // DrivingRange course. A missing COURSE_NAME counts as DrivingRange.
             foreach (var lobby in pass1Lobbies)
             {
-                bool isLobby = string.Equals(
+                bool isDrivingRange = string.Equals(
                     LanmevelLobbyScorer.GetStringAttribute(lobby, "COURSE_NAME", "DrivingRange"),
                     "DrivingRange",
                     StringComparison.Ordinal);
-                if (!isLobby)
+                if (!isDrivingRange)
                 {
                     return true;
                 }

@@ -301,16 +301,16 @@ namespace Lanmevel
                 clone.name = ButtonObjectName;
 
                 // Localization: remove the cloned Exit Button's LocalizeStringEvent.
-                foreach (var lse in clone.GetComponentsInChildren<UnityEngine.Localization.Components.LocalizeStringEvent>(true))
+                foreach (var stringEvent in clone.GetComponentsInChildren<UnityEngine.Localization.Components.LocalizeStringEvent>(true))
                 {
                     // DestroyImmediate is used because Destroy only removes the component at the
                     // end of the frame, and it must be gone before the clone is ever activated.
-                    UnityEngine.Object.DestroyImmediate(lse);
+                    UnityEngine.Object.DestroyImmediate(stringEvent);
                 }
 
-                MainMenuButton mm = clone.GetComponent<MainMenuButton>();
+                MainMenuButton mmButton = clone.GetComponent<MainMenuButton>();
 
-                if (mm != null && MainMenuButtonLocAdjustmentsField != null)
+                if (mmButton != null && MainMenuButtonLocAdjustmentsField != null)
                 {
                     // Replace this clone-only array with a typed empty array so the clone
                     // skips the fixed-localization branch while leaving the original
@@ -321,7 +321,7 @@ namespace Lanmevel
                     {
                         // The array must have the field's own element type; an object[] would not
                         // be assignable to the field.
-                        MainMenuButtonLocAdjustmentsField.SetValue(mm, Array.CreateInstance(elementType, 0));
+                        MainMenuButtonLocAdjustmentsField.SetValue(mmButton, Array.CreateInstance(elementType, 0));
                     }
                 }
 
@@ -667,22 +667,22 @@ namespace Lanmevel
             return values;
         }
 
-        private static void ApplyFontSize(ButtonOriginalMetrics m, float fontSize, float locRatio)
+        private static void ApplyFontSize(ButtonOriginalMetrics metrics, float fontSize, float locRatio)
         {
-            if (m.MmButton != null
-                && m.OriginalLocFontSizes != null
+            if (metrics.MmButton != null
+                && metrics.OriginalLocFontSizes != null
                 && MainMenuButtonLocAdjustmentsField != null
                 && LocAdjustmentFontSizeField != null)
             {
-                Array adjustments = MainMenuButtonLocAdjustmentsField.GetValue(m.MmButton) as Array;
+                Array adjustments = MainMenuButtonLocAdjustmentsField.GetValue(metrics.MmButton) as Array;
                 if (adjustments != null)
                 {
                     // Only entries present both now and at capture time are touched, in case the
                     // array has been replaced since then.
-                    int count = Math.Min(adjustments.Length, m.OriginalLocFontSizes.Length);
+                    int count = Math.Min(adjustments.Length, metrics.OriginalLocFontSizes.Length);
                     for (int i = 0; i < count; i++)
                     {
-                        float original = m.OriginalLocFontSizes[i];
+                        float original = metrics.OriginalLocFontSizes[i];
                         // Zero marks an entry that was null or not a float at capture time, so it
                         // is left as is.
                         if (original <= 0f) continue;
@@ -699,33 +699,33 @@ namespace Lanmevel
                 }
             }
 
-            if (m.MmButton != null && MainMenuButtonDefaultFontSizeField != null)
+            if (metrics.MmButton != null && MainMenuButtonDefaultFontSizeField != null)
             {
-                MainMenuButtonDefaultFontSizeField.SetValue(m.MmButton, fontSize);
+                MainMenuButtonDefaultFontSizeField.SetValue(metrics.MmButton, fontSize);
             }
 
-            if (m.Label != null)
+            if (metrics.Label != null)
             {
                 // The injected label is auto-sized, so the scaled size becomes its maximum instead
                 // of a fixed size.
-                if (m.Label == _buttonLabel)
+                if (metrics.Label == _buttonLabel)
                 {
-                    ConfigureSingleLineAutoSize(m.Label, fontSize);
+                    ConfigureSingleLineAutoSize(metrics.Label, fontSize);
                     return;
                 }
 
                 // Let MainMenuButton.OnLocaleChanged re-apply sizing when its rectTransform
                 // cache is available; otherwise size the label directly.
-                if (m.MmButton != null
+                if (metrics.MmButton != null
                     && MainMenuButtonRectTransformField != null
-                    && MainMenuButtonRectTransformField.GetValue(m.MmButton) != null
+                    && MainMenuButtonRectTransformField.GetValue(metrics.MmButton) != null
                     && MainMenuButtonOnLocaleChangedMethod != null)
                 {
-                    MainMenuButtonOnLocaleChangedMethod.Invoke(m.MmButton, null);
+                    MainMenuButtonOnLocaleChangedMethod.Invoke(metrics.MmButton, null);
                 }
                 else
                 {
-                    m.Label.fontSize = fontSize;
+                    metrics.Label.fontSize = fontSize;
                 }
             }
         }
