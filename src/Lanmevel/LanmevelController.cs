@@ -292,9 +292,7 @@ internal static class LanmevelController
                     : "invalid";
                 Plugin.LogDebug($"Attempting candidate {i + 1}/{attempts}: \"{candidate.Name}\" ({candidate.Lobby.Id}), owner={searchOwnerStr}, ping={candidate.EstimatedPingMs}ms({candidate.PingSource}), players={candidate.CurrentPlayers}/{candidate.MaxPlayers}, active={candidate.IsActiveMatch}");
 
-                (Result result, BEosLobbyManager.JoinFailureReason reason) joinTuple = await JoinEosLobbyAsync(candidate.Lobby.Id, ct);
-                Result joinResult = joinTuple.result;
-                BEosLobbyManager.JoinFailureReason joinFailureReason = joinTuple.reason;
+                (Result joinResult, BEosLobbyManager.JoinFailureReason joinFailureReason) = await JoinEosLobbyAsync(candidate.Lobby.Id, ct);
 
                 // After a cancel, any lobby the join produced is left before returning.
                 if (ct.IsCancellationRequested || mainMenu == null)

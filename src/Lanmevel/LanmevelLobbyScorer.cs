@@ -321,7 +321,7 @@ internal static class LanmevelLobbyScorer
         if (visibility != (int)LobbyMode.Public)
         {
             // The cast is only used to name the mode in the message.
-            rejectReason = $"lobby visibility changed to {(LobbyMode)(byte)visibility}";
+            rejectReason = $"lobby visibility changed to {(LobbyMode)visibility}";
             return false;
         }
 

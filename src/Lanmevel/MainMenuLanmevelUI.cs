@@ -250,13 +250,9 @@ namespace Lanmevel
                 if (templateMMButton != null && MainMenuButtonDefaultFontSizeField != null)
                 {
                     object value = MainMenuButtonDefaultFontSizeField.GetValue(templateMMButton);
-                    if (value is float)
+                    if (value is float storedFontSize && storedFontSize > 0f)
                     {
-                        float storedFontSize = (float)value;
-                        if (storedFontSize > 0f)
-                        {
-                            templateFontSize = storedFontSize;
-                        }
+                        templateFontSize = storedFontSize;
                     }
                 }
 
@@ -404,15 +400,11 @@ namespace Lanmevel
                 if (MainMenuButtonDefaultFontSizeField != null)
                 {
                     object value = MainMenuButtonDefaultFontSizeField.GetValue(mmButton);
-                    if (value is float)
+                    if (value is float storedFontSize && storedFontSize > 0f)
                     {
-                        float storedFontSize = (float)value;
-                        if (storedFontSize > 0f)
-                        {
-                            // For example, a stored size of 50 becomes 47.
-                            float compactedFontSize = storedFontSize * FontScaleRatio;
-                            MainMenuButtonDefaultFontSizeField.SetValue(mmButton, compactedFontSize);
-                        }
+                        // For example, a stored size of 50 becomes 47.
+                        float compactedFontSize = storedFontSize * FontScaleRatio;
+                        MainMenuButtonDefaultFontSizeField.SetValue(mmButton, compactedFontSize);
                     }
                 }
 
@@ -451,12 +443,11 @@ namespace Lanmevel
                 }
 
                 object value = LocAdjustmentFontSizeField.GetValue(adjustment);
-                if (!(value is float))
+                if (value is not float fontSize)
                 {
                     continue;
                 }
 
-                float fontSize = (float)value;
                 if (fontSize <= 0f)
                 {
                     continue;

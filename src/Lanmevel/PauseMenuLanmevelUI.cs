@@ -315,8 +315,7 @@ namespace Lanmevel
                     // Replace this clone-only array with a typed empty array so the clone
                     // skips the fixed-localization branch while leaving the original
                     // prefab array untouched.
-                    var fieldType = MainMenuButtonLocAdjustmentsField.FieldType;
-                    var elementType = fieldType.GetElementType();
+                    var elementType = MainMenuButtonLocAdjustmentsField.FieldType.GetElementType();
                     if (elementType != null)
                     {
                         // The array must have the field's own element type; an object[] would not
@@ -629,11 +628,7 @@ namespace Lanmevel
                 && MainMenuButtonRectTransformField.GetValue(mmButton) != null)
             {
                 object raw = MainMenuButtonDefaultFontSizeField.GetValue(mmButton);
-                if (raw is float)
-                {
-                    float stored = (float)raw;
-                    if (stored > 0f) return stored;
-                }
+                if (raw is float stored && stored > 0f) return stored;
             }
             return label != null ? label.fontSize : 0f;
         }
@@ -658,9 +653,8 @@ namespace Lanmevel
                 object adjustment = adjustments.GetValue(i);
                 if (adjustment == null) continue;
                 object raw = LocAdjustmentFontSizeField.GetValue(adjustment);
-                if (raw is float)
+                if (raw is float value)
                 {
-                    float value = (float)raw;
                     values[i] = value;
                 }
             }
