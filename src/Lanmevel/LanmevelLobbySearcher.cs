@@ -481,7 +481,7 @@ namespace Lanmevel
 
             parameters.Add(BEosLobbyManager.GetLobbySearchParameter(
                 "LOBBY_VISIBILITY",
-                0L,
+                (long)LobbyMode.Public,
                 ComparisonOp.Equal));
 
             parameters.Add(BEosLobbyManager.GetLobbySearchParameter(

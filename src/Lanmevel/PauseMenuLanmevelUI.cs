@@ -507,7 +507,7 @@ namespace Lanmevel
             // height of 60 and spacing of 20 it is 6*60 + 5*20 = 460; spacing becomes max(2,
             // round(20*0.65)) = 13, and for 7 buttons the height is floor((460 - 6*13) / 7) = 54,
             // giving a font ratio of 54/60 = 0.9.
-            float containerHeight = 6f * originalHeight + 5f * originalSpacing;
+            float containerHeight = VanillaMaxButtonCount * originalHeight + (VanillaMaxButtonCount - 1) * originalSpacing;
             float targetSpacing = Mathf.Max(2f, Mathf.Round(originalSpacing * 0.65f));
             // The height is floored to whole units so that the stack does not exceed the budget.
             float exactButtonHeight = Mathf.Floor((containerHeight - (activeCount - 1) * targetSpacing) / activeCount);
@@ -527,7 +527,7 @@ namespace Lanmevel
             }
 
             // Scale the alternating horizontal offset so the total stagger matches the vanilla six-button span.
-            pauseMenu.buttonHorizontalOffset = _snapshot.OriginalHorizontalOffset * 5f / (activeCount - 1);
+            pauseMenu.buttonHorizontalOffset = _snapshot.OriginalHorizontalOffset * (VanillaMaxButtonCount - 1) / (activeCount - 1);
 
             for (int i = 0; i < _snapshot.Buttons.Count; i++)
             {
