@@ -243,7 +243,7 @@ namespace Lanmevel
         }
 
         /// <summary>
-        /// Structural skips only (no Harmony, UnityEngine.Time, timezone, ThreadPool, or Steam ping key checks).
+        /// Tells, before any ranking, whether the pass-1 lobbies could let pass 2 be skipped at all.
         /// </summary>
         private static bool CanPass1StructurallySkipPass2(ICollection<BEosLobby> pass1Lobbies)
         {

@@ -10,7 +10,7 @@ using static Lanmevel.Tests.TestHost;
 namespace Lanmevel.Tests;
 
 /// <summary>
-/// J5 and J6: back into a new quick match after a match or a lost lobby.
+/// Back into a new quick match after a match or a lost lobby.
 /// </summary>
 public class AutoRequeueTests
 {

@@ -9,7 +9,7 @@ using static Lanmevel.Tests.TestHost;
 namespace Lanmevel.Tests;
 
 /// <summary>
-/// J8: the plug-in's texts follow the game's selected language.
+/// The plug-in's texts follow the game's selected language.
 /// </summary>
 public class LocalizationTests
 {

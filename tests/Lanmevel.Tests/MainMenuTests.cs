@@ -6,7 +6,7 @@ using Xunit;
 namespace Lanmevel.Tests;
 
 /// <summary>
-/// J1: the button in the main menu; J9: the settings and switching the plug-in on and off.
+/// The button in the main menu, the settings and switching the plug-in on and off.
 /// </summary>
 public class MainMenuTests
 {

@@ -8,7 +8,7 @@ using static Lanmevel.Tests.TestHost;
 namespace Lanmevel.Tests;
 
 /// <summary>
-/// J7: the pause menu's "Find new match" button.
+/// The pause menu's "Find new match" button.
 /// </summary>
 public class PauseMenuTests
 {

@@ -6,7 +6,7 @@ using static Lanmevel.Tests.TestHost;
 namespace Lanmevel.Tests;
 
 /// <summary>
-/// J2-J4: searching, ranking, joining and canceling a quick match.
+/// Searching, ranking, joining and canceling a quick match.
 /// </summary>
 public class QuickMatchTests
 {
